@@ -367,11 +367,11 @@ namespace RecognizeDocument
                 // Stripping "$A$" leaves the row numbers.
                 string range = ThisSheet.Cells[CurrentRow, 1].MergeArea.Address;
                 var rngs = range.Replace("$A$", "").Split(':');
-                foreach (var rng in rngs)
+                for (int rng = int.Parse(rngs[0]); rng <= int.Parse(rngs[rngs.Length - 1]); rng++)
                 {
-                    // Only the first and last rows of the address are read, not the rows in
-                    // between. Each value is preceded by a space, e.g. rows 5 and 7 give " a c".
-                    JoinContent = JoinContent + ' ' + ThisSheet.Cells[int.Parse(rng), 2].Value;
+                    // Every row from the first to the last of the address is read, in order. Each
+                    // value is preceded by a space, e.g. rows 5 to 7 give " a b c".
+                    JoinContent = JoinContent + ' ' + ThisSheet.Cells[rng, 2].Value;
                 }
                 ThisSheet.Cells[CurrentRow, 2].Value = JoinContent;
                 JoinContent = "";
@@ -466,9 +466,9 @@ namespace RecognizeDocument
                     }
                 }
                 recognizedPctge = recognized / (float)15;
-                // A row with at most 5 empty cells out of 15 (5/15 ≈ 0.33 < 0.4) is deleted. The
-                // first row from the bottom with 6 or more empty cells stops the scan and is kept.
-                if (recognizedPctge < 0.4)
+                // A row with 6 or more empty cells out of 15 (6/15 = 0.4) is deleted. The first row
+                // from the bottom with at most 5 empty cells (5/15 ≈ 0.33) stops the scan and is kept.
+                if (recognizedPctge >= 0.4)
                 {
                     ThisSheet.Rows[i, Type.Missing].Delete();
                 }

@@ -119,13 +119,20 @@ namespace RecognizeDocument.Tests
         }
 
         [Fact]
-        public void ToCleanDeletesTheRowsDownToTheNumberingRow()
+        public void ToCleanDeletesHeaderAndFooterAndJoinsTheLinesOfAWrappedName()
         {
             string workbook = Parse("<table>" + Row("Номер", "Товар") + Row("1", "2", "3", "4", "5", "6", "7", "8", "9", "10", "11", "12", "13", "14", "15")
-                + Row("1", "Гвозди", "001", "шт", "796", "уп", "1", "10", "2", "3", "10", "12.50", "125.00", "0", "125.00") + "</table><p>Всего отпущено</p>");
+                + "<tr><td rowspan=3>1</td>" + Row("a", "001", "шт", "796", "уп", "1", "10", "2", "3", "10", "12.50", "125.00", "0", "125.00").Substring(4)
+                + Row("b") + Row("c") + Row("2", "x", "002", "шт", "796", "уп", "2", "20", "4", "5", "20", "3.75", "75.00", "0", "75.00")
+                + "<tr><td colspan=7>Итого</td>" + Row("30", "", "", "", "200.00", "0", "200.00").Substring(4) + "</table><p>Всего отпущено</p>");
             Assert.Equal(1, addIn.ToClean(workbook));
             using (var book = new XLWorkbook(workbook))
-                Assert.Equal("12,50", book.Worksheet(1).Cell(1, 12).GetString());
+            {
+                IXLWorksheet sheet = book.Worksheet(1);
+                Assert.Equal(" a b c", sheet.Cell(1, 2).GetString());
+                Assert.Equal("002", sheet.Cell(2, 3).GetString());
+                Assert.Equal(2, sheet.LastRowUsed().RowNumber());
+            }
         }
 
         [Fact]
