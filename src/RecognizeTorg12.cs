@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Puma.Net;
 
@@ -38,8 +39,8 @@ namespace RecognizeDocument
         /// <returns></returns>
         private int GetHeight(Bitmap sourceFile)
         {
-            // This copy only marks the detected bands and is written out only when no header end
-            // is found.
+            // This copy only marks the detected bands and is written out, to the temporary folder,
+            // only when no header end is found.
             Bitmap src = new Bitmap(sourceFile.Width, sourceFile.Height);
             int[] sumBlackPix = new int[sourceFile.Height];
             int sumTable = 0;
@@ -108,11 +109,15 @@ namespace RecognizeDocument
                             flagStop = 1;
                     }
                     if (flagStop == 1)
+                    {
+                        src.Dispose();
                         return i;
+                    }
 
                 }
             }
-            src.Save(@"c:\111.bmp");
+            src.Save(Path.Combine(Path.GetTempPath(), "111.bmp"));
+            src.Dispose();
 
             // Fewer than seven rules found gives 0, so the caller crops nothing.
             return 0;
@@ -237,6 +242,7 @@ namespace RecognizeDocument
             excel.Visible = false;
             _Workbook newWorkbook;
             string pathTemporaryFile = sourceFile;
+            int result = 1;
 
             try
             {
@@ -291,7 +297,7 @@ namespace RecognizeDocument
 
             catch (Exception)
             {
-
+                result = 0;
             }
 
             if (excel != null)
@@ -299,7 +305,7 @@ namespace RecognizeDocument
                 excel.Quit();
                 excel = null;
             }
-            return 1;
+            return result;
 
         }
 
@@ -318,9 +324,6 @@ namespace RecognizeDocument
             {
 
                 Microsoft.Office.Interop.Excel.Worksheet sheet1 = (Microsoft.Office.Interop.Excel.Worksheet)Book.Sheets[1];
-                // Opening fails with an exception if the workbook has fewer than two sheets, and
-                // the method then returns 0.
-                Microsoft.Office.Interop.Excel.Worksheet sheet2 = (Microsoft.Office.Interop.Excel.Worksheet)Book.Sheets[2];
 
 
                 // The header goes first, so row indexes used later are counted from the first
@@ -363,9 +366,10 @@ namespace RecognizeDocument
             // UsedRange is re-read on every pass, so the bound shrinks as rows are deleted.
             for (int CurrentRow = 1; CurrentRow <= ThisSheet.UsedRange.Rows.Count; CurrentRow++)
             {
-                // MergeArea.Address is "$A$5:$A$7" for a merged block or "$A$5" for a single cell.
+                // MergeArea.Address is "$A$5:$A$7" for a merged block or "$A$5" for a single cell;
+                // a block merged across columns, "$A$5:$C$5", has its column letters made A first.
                 // Stripping "$A$" leaves the row numbers.
-                string range = ThisSheet.Cells[CurrentRow, 1].MergeArea.Address;
+                string range = Regex.Replace(ThisSheet.Cells[CurrentRow, 1].MergeArea.Address, @"\$[A-Z]+\$", "$$A$$");
                 var rngs = range.Replace("$A$", "").Split(':');
                 for (int rng = int.Parse(rngs[0]); rng <= int.Parse(rngs[rngs.Length - 1]); rng++)
                 {

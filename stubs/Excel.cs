@@ -46,9 +46,9 @@ namespace Microsoft.Office.Interop.Excel
     {
         public Workbook Add(object template)
         {
+            // One sheet, as Excel gives a new workbook by default.
             var book = new XLWorkbook();
-            for (int i = 1; i <= 3; i++)
-                book.AddWorksheet("Sheet" + i);
+            book.AddWorksheet("Sheet1");
             return new Workbook(book, null);
         }
 

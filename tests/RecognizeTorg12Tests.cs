@@ -106,8 +106,9 @@ namespace RecognizeDocument.Tests
         }
 
         [Fact]
-        public void ParseMakesDecimalDotsCommasAndKeepsMergedCells()
+        public void ParseMakesDecimalDotsCommasAndKeepsMergedCellsAndGivesZeroForAMissingPage()
         {
+            Assert.Equal(0, addIn.Parse(Path.Combine(folder, "none.html"), Path.Combine(folder, "none.xlsx")));
             string workbook = Parse("<html><body><table><tr><td rowspan=2>1</td><td>Гвозди, кг.</td><td>12.50</td></tr>" + Row("оцинкованные", "3") + "</table></body></html>");
             using (var book = new XLWorkbook(workbook))
             {
@@ -119,11 +120,12 @@ namespace RecognizeDocument.Tests
         }
 
         [Fact]
-        public void ToCleanDeletesHeaderAndFooterAndJoinsTheLinesOfAWrappedName()
+        public void ToCleanDeletesHeaderAndFooterAndJoinsTheLinesOfAWrappedNameInAOneSheetWorkbook()
         {
             string workbook = Parse("<table>" + Row("Номер", "Товар") + Row("1", "2", "3", "4", "5", "6", "7", "8", "9", "10", "11", "12", "13", "14", "15")
                 + "<tr><td rowspan=3>1</td>" + Row("a", "001", "шт", "796", "уп", "1", "10", "2", "3", "10", "12.50", "125.00", "0", "125.00").Substring(4)
                 + Row("b") + Row("c") + Row("2", "x", "002", "шт", "796", "уп", "2", "20", "4", "5", "20", "3.75", "75.00", "0", "75.00")
+                + "<tr><td colspan=2>3 y</td>" + Row("003", "шт", "796", "уп", "1", "5", "1", "1", "5", "1.00", "5.00", "0", "5.00").Substring(4)
                 + "<tr><td colspan=7>Итого</td>" + Row("30", "", "", "", "200.00", "0", "200.00").Substring(4) + "</table><p>Всего отпущено</p>");
             Assert.Equal(1, addIn.ToClean(workbook));
             using (var book = new XLWorkbook(workbook))
@@ -131,20 +133,9 @@ namespace RecognizeDocument.Tests
                 IXLWorksheet sheet = book.Worksheet(1);
                 Assert.Equal(" a b c", sheet.Cell(1, 2).GetString());
                 Assert.Equal("002", sheet.Cell(2, 3).GetString());
-                Assert.Equal(2, sheet.LastRowUsed().RowNumber());
+                Assert.Equal("003", sheet.Cell(3, 3).GetString());
+                Assert.Equal(3, sheet.LastRowUsed().RowNumber());
             }
-        }
-
-        [Fact]
-        public void ToCleanGivesZeroForAWorkbookWithOneSheet()
-        {
-            string workbook = Path.Combine(folder, "one.xlsx");
-            using (var book = new XLWorkbook())
-            {
-                book.AddWorksheet("Sheet1").Cell(1, 1).Value = "1";
-                book.SaveAs(workbook);
-            }
-            Assert.Equal(0, addIn.ToClean(workbook));
         }
     }
 }
