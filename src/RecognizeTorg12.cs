@@ -8,12 +8,9 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Puma.Net;
 
-using Range = Microsoft.Office.Interop.Excel.Range;
-using _Worksheet = Microsoft.Office.Interop.Excel.Worksheet;
 using _Workbook = Microsoft.Office.Interop.Excel.Workbook;
 using XlSaveAsAccessMode = Microsoft.Office.Interop.Excel.XlSaveAsAccessMode;
 using _Application = Microsoft.Office.Interop.Excel.Application;
-using XlFileFormat = Microsoft.Office.Interop.Excel.XlFileFormat;
 using System.Reflection;
 
 

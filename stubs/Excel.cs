@@ -15,10 +15,6 @@ namespace Microsoft.Office.Interop.Excel
         xlExclusive = 3
     }
 
-    public enum XlFileFormat
-    {
-    }
-
     public class Application
     {
         /// <summary>
