@@ -238,12 +238,11 @@ namespace RecognizeDocument
             _Application excel = (_Application)Activator.CreateInstance(officeType);
             excel.Visible = false;
             _Workbook newWorkbook;
-            string pathTemporaryFile = sourceFile;
             int result = 1;
 
             try
             {
-                using (StreamReader sr = new StreamReader(pathTemporaryFile, Encoding.GetEncoding(1251)))
+                using (StreamReader sr = new StreamReader(sourceFile, Encoding.GetEncoding(1251)))
                 {
                     while (sr.Peek() >= 0)
                     {
@@ -313,14 +312,13 @@ namespace RecognizeDocument
             _Application excel = (_Application)Activator.CreateInstance(officeType);
             excel.Visible = false;
             _Workbook Book;
-            string pathTemporaryFile = sourceFile;
             object misValue = System.Reflection.Missing.Value;
-            Book = excel.Workbooks.Open(pathTemporaryFile, misValue, misValue, 5, misValue, misValue, misValue,
+            Book = excel.Workbooks.Open(sourceFile, misValue, misValue, 5, misValue, misValue, misValue,
                 misValue, misValue, misValue, misValue, misValue, misValue, misValue, misValue);
             try
             {
 
-                Microsoft.Office.Interop.Excel.Worksheet sheet1 = (Microsoft.Office.Interop.Excel.Worksheet)Book.Sheets[1];
+                Microsoft.Office.Interop.Excel.Worksheet sheet1 = Book.Sheets[1];
 
 
                 // The header goes first, so row indexes used later are counted from the first
